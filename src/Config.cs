@@ -127,6 +127,19 @@ namespace VelvaRix
                 Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Selvivia\\VelvaRix", "Lote", value, RegistryValueKind.DWord);
             }
         }
+        // Servidor que substitui esquema, host e porta dos endereços da SEFAZ (vazio: os da SEFAZ)
+        public static string servidor
+        {
+            get
+            {
+                return (string)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Selvivia\\VelvaRix", "Servidor", "") ?? "";
+            }
+
+            set
+            {
+                Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Selvivia\\VelvaRix", "Servidor", value, RegistryValueKind.String);
+            }
+        }
         // Funções de acesso
         public static string path(string relativo)
         {

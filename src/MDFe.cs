@@ -37,7 +37,7 @@ namespace VelvaRix
                 xDoc.PreserveWhitespace = true;
                 // The signed copy saved here is what VerificaRetorno later reloads to build the
                 // mdfeProc file. It must be written before the batch is sent.
-                xDoc.Save(Config.path("MDFe\\enviados\\MDFE" + filenameAux + ".xml"));                
+                xDoc.Save(Config.path("MDFe\\ENVIADOS\\MDFE" + filenameAux + ".xml"));                
                 // The batch id is raised before sending, so a failed send still uses up a number.
                 Config.ultimoLote++;
                 string versao = xDoc.GetElementsByTagName("infMDFe")[0].Attributes["versao"].Value;
@@ -52,7 +52,7 @@ namespace VelvaRix
                 // the input file is left in place.
                 if (!oVal.validaXML(xDoc, "MDFe"))
                 {
-                    Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro de validação do arquivo XML", "", "", "MDFe\\TRANSMITIR\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                    Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro de validação do arquivo XML", "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     MessageBox.Show(oVal.getMessage());
                     return;
                 }
@@ -74,7 +74,7 @@ namespace VelvaRix
                 // and searched as one document.
                 xmldocresposta.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retEnviMDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retEnviMDFe>");
                 xmldocresposta.PreserveWhitespace = true;
-                xmldocresposta.Save(Config.path("MDFe\\enviados\\RESP-MDF" + filenameAux + ".xml"));
+                xmldocresposta.Save(Config.path("MDFe\\ENVIADOS\\RESP-MDF" + filenameAux + ".xml"));
 
                 // Status 226 ends processing here with a 998 result. No receipt query is queued
                 // and the input file is not deleted.
@@ -85,7 +85,7 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("998", "", "", "", "",
                         cStat,
                         xMotivo,
-                        "", "", "MDFe\\TRANSMITIR\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                        "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     return;
                 }
 
@@ -104,11 +104,11 @@ namespace VelvaRix
 
                 xmldocretorno.PreserveWhitespace = true;
 
-                // The query is saved under MDFe\temp, where VerificaRetorno looks for work. Its
+                // The query is saved under MDFe\TEMP, where VerificaRetorno looks for work. Its
                 // name "solicitacao-MDF123.xml" still matches that method's "MDF(\d*?)\." pattern,
                 // so the number 123 carries over. Any old file of the same name is deleted first.
-                File.Delete(Config.path("MDFe\\temp\\solicitacao-MDF" + filenameAux + ".xml"));
-                xmldocretorno.Save(Config.path("MDFe\\temp\\solicitacao-MDF" + filenameAux + ".xml"));
+                File.Delete(Config.path("MDFe\\TEMP\\solicitacao-MDF" + filenameAux + ".xml"));
+                xmldocretorno.Save(Config.path("MDFe\\TEMP\\solicitacao-MDF" + filenameAux + ".xml"));
 
                 // Deletar o Arquivo de Envio
                 File.Delete(nArqOrigem);
@@ -116,7 +116,7 @@ namespace VelvaRix
             catch (Exception ex)
             {
                 // 995 marks a communication or processing failure for the calling system.
-                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\TRANSMITIR\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 // The input is removed only when tpEmis is "1". With any other value the file
                 // stays in TRANSMITIR and is picked up again on a later call.
                 if (xDoc != null && xDoc.GetElementsByTagName("tpEmis")[0].InnerText == "1") File.Delete(nArqOrigem);
@@ -124,12 +124,12 @@ namespace VelvaRix
         }
 
         /// <summary>
-        /// Second step of a submission: sends the saved receipt query from MDFe\temp and turns the
+        /// Second step of a submission: sends the saved receipt query from MDFe\TEMP and turns the
         /// answer into a result file and, when authorized, an mdfeProc file.
         /// </summary>
         public static void VerificaRetorno()
         {
-            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\temp"), "*.xml");
+            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\TEMP"), "*.xml");
             if (arqEntrada.Length == 0) return;
 
             string nArqOrigem = arqEntrada[0];
@@ -164,10 +164,10 @@ namespace VelvaRix
                 xmldocresposta.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retEnviMDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retEnviMDFe>");
                 xmldocresposta.PreserveWhitespace = true;
 
-                File.Delete(Config.path("MDFe\\enviados\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
-                // The query file is moved out of temp into enviados, so the next poll does not
+                File.Delete(Config.path("MDFe\\ENVIADOS\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
+                // The query file is moved out of TEMP into ENVIADOS, so the next poll does not
                 // find it again.
-                File.Move(nArqOrigem, Config.path("MDFe\\enviados\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
+                File.Move(nArqOrigem, Config.path("MDFe\\ENVIADOS\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
 
                 string cStat = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
                 // Lote em processamento, não está pronto para consulta
@@ -188,7 +188,7 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("998", "", "", "", "",
                         cStat2,
                         xMotivo,
-                        "", "", "MDFe\\transmitir\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                        "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     return;
                 }
 
@@ -228,7 +228,7 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno(cStatLote == "100" ? "000" : "998", cMDFe, nProt, DtReceb, nHora,
                         cStat5,
                         xMotivo1,
-                        cMsg, xMsg, "MDFe\\transmitir\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                        cMsg, xMsg, "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
 
                     XmlDocument xmldocnpp = new XmlDocument();
                     xmldocnpp.LoadXml(
@@ -239,7 +239,7 @@ namespace VelvaRix
                     XmlNode mdfeProc = xmldocnpp.GetElementsByTagName("mdfeProc")[0];
 
                     //Importa a MDFe enviada
-                    XmlDocument xDocAux = Main.CarregaXML(Config.path("MDFe\\enviados\\MDFE" + filenameAux + ".xml"));
+                    XmlDocument xDocAux = Main.CarregaXML(Config.path("MDFe\\ENVIADOS\\MDFE" + filenameAux + ".xml"));
                     mdfeProc.AppendChild(xmldocnpp.ImportNode(xDocAux.DocumentElement, true));
 
                     // mdfeProc holds the signed manifest followed by its protocol, in that order.
@@ -254,7 +254,7 @@ namespace VelvaRix
                     settings2.Indent = false;
                     // UTF8Encoding com parametro false
                     settings2.Encoding = new UTF8Encoding(false);
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\enviados\\NP" + filenameAux + ".xml"), settings2);
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\ENVIADOS\\NP" + filenameAux + ".xml"), settings2);
                     xmldocnpp.Save(writer);
                     writer.Close();
                 }
@@ -278,12 +278,12 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("998", cMDFe, nProt, DtReceb, nHora,
                         cStatProt,
                         xMotivo,
-                        "", "", "MDFe\\transmitir\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                        "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }
             }
             catch (Exception ex)
             {
-                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\transmitir\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
             }
         }
         /// <summary>
@@ -292,7 +292,7 @@ namespace VelvaRix
         /// </summary>
         public static void VerificaValidacao()
         {
-            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\validar"), "*.xml");
+            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\VALIDAR"), "*.xml");
             if (arqEntrada.Length == 0) return;
 
             string nArqOrigem = arqEntrada[0];
@@ -306,11 +306,11 @@ namespace VelvaRix
                 Validacao oVal = new Validacao();
                 if (oVal.validaXML(xmldoc, "MDFe"))
                 {
-                    Main.CriarArquivoRetorno("000", "", "", "", "", "", "ARQUIVO VALIDO", "", "", "MDFe\\validar\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                    Main.CriarArquivoRetorno("000", "", "", "", "", "", "ARQUIVO VALIDO", "", "", "MDFe\\VALIDAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }
                 else
                 {
-                    Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro na validação do XML", "", "", "MDFe\\validar\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                    Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro na validação do XML", "", "", "MDFe\\VALIDAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     MessageBox.Show(oVal.getMessage());
                 }
             }
@@ -318,7 +318,7 @@ namespace VelvaRix
             {
                 // 993 here marks an exception during signing or validation, not a rejection by the
                 // authority.
-                Main.CriarArquivoRetorno("993", "", "", "", "", "", ex.Message, "", "", "MDFe\\validar\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                Main.CriarArquivoRetorno("993", "", "", "", "", "", ex.Message, "", "", "MDFe\\VALIDAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 MessageBox.Show(ex.Message);
             }
 
@@ -327,12 +327,12 @@ namespace VelvaRix
         }
 
         /// <summary>
-        /// Signs and sends a cancellation event from MDFe\cancelar. The input name must contain
+        /// Signs and sends a cancellation event from MDFe\CANCELAR. The input name must contain
         /// "CA" followed by digits.
         /// </summary>
         public static void Cancelamento()
         {
-            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\cancelar"), "*.xml");
+            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\CANCELAR"), "*.xml");
             if (arqEntrada.Length == 0) return;
 
             string nArqOrigem = arqEntrada[0];
@@ -396,7 +396,7 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("000", "", nProt, DtReceb, nHora,
                                                 "",
                                                 "" + xMotivo,
-                                                "", "", "MDFe\\cancelar\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                                                "", "", "MDFe\\CANCELAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
 
                     XmlDocument xProc = new XmlDocument();
                     xProc.LoadXml(
@@ -421,7 +421,7 @@ namespace VelvaRix
                     settings2.Indent = false;
                     // UTF8Encoding com parametro false
                     settings2.Encoding = new UTF8Encoding(false);
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\cancelar\\XML\\CP" + filenameAux + "-" + nSeqEvento + ".xml"), settings2);
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\CANCELAR\\XML\\CP" + filenameAux + "-" + nSeqEvento + ".xml"), settings2);
                     xProc.Save(writer);
                     writer.Close();
                 }
@@ -432,22 +432,22 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("998", "", "", "", "",
                         cStat2,
                         xMotivo,
-                        "", "", "MDFe\\cancelar\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                        "", "", "MDFe\\CANCELAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }
                 // The signed request and the raw response are archived whether the event was
                 // accepted or not.
                 xmlarq.PreserveWhitespace = true;
-                xmlarq.Save(Config.path("MDFe\\cancelar\\XML\\CA" + filenameAux + "-" + nSeqEvento + ".xml"));
+                xmlarq.Save(Config.path("MDFe\\CANCELAR\\XML\\CA" + filenameAux + "-" + nSeqEvento + ".xml"));
 
                 resultado.PreserveWhitespace = true;
-                resultado.Save(Config.path("MDFe\\cancelar\\XML\\RET-CA" + filenameAux + "-" + nSeqEvento + ".xml"));
+                resultado.Save(Config.path("MDFe\\CANCELAR\\XML\\RET-CA" + filenameAux + "-" + nSeqEvento + ".xml"));
 
                 // Deletar o Arquivo de Envio
                 File.Delete(nArqOrigem);
             }
             catch (Exception ex)
             {
-                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\cancelar\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\CANCELAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 // Any failure deletes the input, so a failed cancellation has to be submitted
                 // again by the caller.
                 File.Delete(nArqOrigem);
@@ -455,11 +455,11 @@ namespace VelvaRix
         }
 
         /// <summary>
-        /// Queries the status of one manifest from a consSitMDFe file in MDFe\consulta.
+        /// Queries the status of one manifest from a consSitMDFe file in MDFe\CONSULTA.
         /// </summary>
         public static void VerificaConsulta()
         {
-            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\consulta"), "*.xml");
+            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\CONSULTA"), "*.xml");
             if (arqEntrada.Length == 0) return;
 
             string nArqOrigem = arqEntrada[0];
@@ -489,12 +489,12 @@ namespace VelvaRix
                     XmlDocument xmldocresposta = new XmlDocument();
                     xmldocresposta.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retConsSitMDFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retConsSitMDFe>");
                     xmldocresposta.PreserveWhitespace = true;
-                    xmldocresposta.Save(Config.path("MDFe\\enviados\\CONSULTA" + filenameAux + ".xml"));
+                    xmldocresposta.Save(Config.path("MDFe\\ENVIADOS\\CONSULTA" + filenameAux + ".xml"));
 
-                    File.Delete(Config.path("MDFe\\enviados\\solicitacao-NF" + filenameAux + ".xml"));
-                    // After a successful call the query file is moved into enviados, which removes
+                    File.Delete(Config.path("MDFe\\ENVIADOS\\solicitacao-NF" + filenameAux + ".xml"));
+                    // After a successful call the query file is moved into ENVIADOS, which removes
                     // it from the folder being watched.
-                    File.Move(nArqOrigem, Config.path("MDFe\\enviados\\solicitacao-NF" + filenameAux + ".xml"));
+                    File.Move(nArqOrigem, Config.path("MDFe\\ENVIADOS\\solicitacao-NF" + filenameAux + ".xml"));
 
                     string cStat = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
                     // Se o lote foi processado sem erros de validação (passo 1 e 2)
@@ -517,7 +517,7 @@ namespace VelvaRix
                         Main.CriarArquivoRetorno("000", cMDFe, nProt, DtReceb, nHora,
                             cStat,
                             "" + xMotivo,
-                            "", "", "MDFe\\consulta\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                            "", "", "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     }
                     else
                     {
@@ -545,7 +545,7 @@ namespace VelvaRix
                         Main.CriarArquivoRetorno("998", cMDFe, nProt, DtReceb, nHora,
                             cStat2,
                             xMotivo,
-                            "", "", "MDFe\\consulta\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                            "", "", "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     }
                 }
                 else
@@ -553,28 +553,28 @@ namespace VelvaRix
                     // An invalid query file is deleted, and the validator message goes out in the
                     // message text field of the 997 result.
                     File.Delete(nArqOrigem);
-                    Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro na validação do XML", "", oVal.getMessage(), "MDFe\\consulta\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                    Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro na validação do XML", "", oVal.getMessage(), "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }
             }
             catch (Exception ex)
             {
-                // On an exception the query is moved into consulta\retorno as "NF" plus the
+                // On an exception the query is moved into CONSULTA\RETORNO as "NF" plus the
                 // number, replacing any earlier file of that name.
-                string txtFilename = Config.path("MDFe\\consulta\\retorno\\NF" + filenameAux + ".xml");
+                string txtFilename = Config.path("MDFe\\CONSULTA\\RETORNO\\NF" + filenameAux + ".xml");
                 File.Delete(txtFilename);
                 File.Move(nArqOrigem, txtFilename);
-                Main.CriarArquivoRetorno("993", "", "", "", "", "", ex.Message, "", "", "MDFe\\consulta\\retorno\\RT" + filenameAux + ".TXT", "", "");
+                Main.CriarArquivoRetorno("993", "", "", "", "", "", ex.Message, "", "", "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
             }
         }
 
         /// <summary>
-        /// Signs and sends a closing event from MDFe\encerrar. The input name must contain "EN"
+        /// Signs and sends a closing event from MDFe\ENCERRAR. The input name must contain "EN"
         /// followed by digits. The flow matches Cancelamento, but every output goes to
-        /// encerrar\RETORNO.
+        /// ENCERRAR\RETORNO.
         /// </summary>
         public static void Encerramento()
         {
-            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\encerrar"), "*.xml");
+            string[] arqEntrada = Directory.GetFiles(Config.path("MDFe\\ENCERRAR"), "*.xml");
             if (arqEntrada.Length == 0) return;
 
             string nArqOrigem = arqEntrada[0];
@@ -632,7 +632,7 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("000", "", nProt, DtReceb, nHora,
                                                 "",
                                                 "" + xMotivo,
-                                                "", "", "MDFe\\encerrar\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                                                "", "", "MDFe\\ENCERRAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
 
                     XmlDocument xProc = new XmlDocument();
                     xProc.LoadXml(
@@ -657,7 +657,7 @@ namespace VelvaRix
                     settings2.Encoding = new UTF8Encoding(false);
                     // The proc file takes the "EP" prefix plus number and sequence, next to the
                     // "EN" request and "RET-EN" response archives.
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\encerrar\\RETORNO\\EP" + filenameAux + "-" + nSeqEvento + ".xml"), settings2);
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\ENCERRAR\\RETORNO\\EP" + filenameAux + "-" + nSeqEvento + ".xml"), settings2);
                     xProc.Save(writer);
                     writer.Close();
                 }
@@ -668,20 +668,20 @@ namespace VelvaRix
                     Main.CriarArquivoRetorno("998", "", "", "", "",
                         cStat2,
                         xMotivo,
-                        "", "", "MDFe\\encerrar\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                        "", "", "MDFe\\ENCERRAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }
                 xmlarq.PreserveWhitespace = true;
-                xmlarq.Save(Config.path("MDFe\\encerrar\\RETORNO\\EN" + filenameAux + "-" + nSeqEvento + ".xml"));
+                xmlarq.Save(Config.path("MDFe\\ENCERRAR\\RETORNO\\EN" + filenameAux + "-" + nSeqEvento + ".xml"));
 
                 resultado.PreserveWhitespace = true;
-                resultado.Save(Config.path("MDFe\\encerrar\\RETORNO\\RET-EN" + filenameAux + "-" + nSeqEvento + ".xml"));
+                resultado.Save(Config.path("MDFe\\ENCERRAR\\RETORNO\\RET-EN" + filenameAux + "-" + nSeqEvento + ".xml"));
 
                 // Deletar o Arquivo de Envio
                 File.Delete(nArqOrigem);
             }
             catch (Exception ex)
             {
-                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\encerrar\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                Main.CriarArquivoRetorno("995", "", "SEM COMUNICACAO", "", "", "", ex.Message, "", "", "MDFe\\ENCERRAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 // Any failure deletes the input, so the caller must resubmit the closing event.
                 File.Delete(nArqOrigem);
             }

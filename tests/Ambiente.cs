@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using VelvaRix;
+using Xunit;
+
+namespace VelvaRix.Tests
+{
+    [CollectionDefinition("VelvaRix")]
+    public class Colecao : ICollectionFixture<Ambiente>
+    {
+    }
+
+    /// <summary>
+    /// What the program needs, made once for all tests in the HOME that the test command points at
+    /// a fresh folder: a test certificate in Mono's store, the settings, the folder tree, and the
+    /// SEFAZ stand-in on 127.0.0.1 with Servidor set to it.
+    /// </summary>
+    public class Ambiente : IDisposable
+    {
+        public readonly string Servidor;
+        private readonly Sefaz.Servidor sefaz;
+
+        public const string XsdConsSitMDFe =
+            "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"http://www.portalfiscal.inf.br/mdfe\" elementFormDefault=\"qualified\">" +
+            "<xs:element name=\"consSitMDFe\"><xs:complexType><xs:sequence>" +
+            "<xs:element name=\"tpAmb\" type=\"xs:string\"/><xs:element name=\"xServ\" type=\"xs:string\"/>" +
+            "<xs:element name=\"chMDFe\"><xs:simpleType><xs:restriction base=\"xs:string\"><xs:pattern value=\"[0-9]{44}\"/></xs:restriction></xs:simpleType></xs:element>" +
+            "</xs:sequence><xs:attribute name=\"versao\" type=\"xs:string\" use=\"required\"/></xs:complexType></xs:element></xs:schema>";
+
+        public Ambiente()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            // Never the user's own registry and certificate store: the test command gives a fresh HOME.
+            Assert.False(Directory.Exists(Path.Combine(home, ".mono")), "HOME must be a fresh folder (see README)");
+
+            Executar("openssl", "req -x509 -newkey rsa:2048 -keyout k.pem -out c.pem -days 30 -nodes -subj \"/CN=EMPRESA TESTE:12345678000195\"", home);
+            Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in c.pem -inkey k.pem -out c.pfx -passout pass:teste", home);
+            Executar("certmgr", "-add -c -p teste My c.pfx", home);
+            Executar("ln", "-s My .config/.mono/certs/MY", home);
+
+            X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+            store.Open(OpenFlags.OpenExistingOnly);
+            Config.certificado = store.Certificates[0];
+            Config.drive = Path.Combine(home, "drive") + "/";
+
+            TcpListener livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            Servidor = "http://127.0.0.1:" + ((IPEndPoint)livre.LocalEndpoint).Port;
+            livre.Stop();
+            sefaz = Sefaz.Servidor.Iniciar(Servidor + "/");
+            Config.servidor = Servidor;
+
+            Config.Configuracao();
+            File.WriteAllText(Config.path("MDFe\\SCHEMA\\consSitMDFe_v3.00.xsd"), XsdConsSitMDFe);
+        }
+
+        public void Dispose()
+        {
+            sefaz.Parar();
+        }
+
+        private static void Executar(string programa, string argumentos, string pasta)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(programa, argumentos);
+            info.WorkingDirectory = pasta;
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            Process p = Process.Start(info);
+            p.StandardOutput.ReadToEnd();
+            p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, programa + " " + argumentos);
+        }
+
+        /// <summary>Writes an input file where the ERP drops it.</summary>
+        public static void Gravar(string relativo, string xml)
+        {
+            File.WriteAllText(Config.path(relativo), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" + xml);
+        }
+
+        /// <summary>The fields of a result file RT(n).TXT, each value without its padding.</summary>
+        public static Dictionary<string, string> RT(string relativo)
+        {
+            Dictionary<string, string> campos = new Dictionary<string, string>();
+            foreach (string linha in File.ReadAllLines(Config.path(relativo), Encoding.GetEncoding("ISO-8859-1")))
+            {
+                int i = linha.IndexOf('=');
+                campos[linha.Substring(0, i).Trim()] = linha.Substring(i + 1).TrimEnd();
+            }
+            return campos;
+        }
+    }
+}
