@@ -132,7 +132,7 @@ namespace VelvaRix
         {
             get
             {
-                return (string)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Selvivia\\VelvaRix", "Servidor", "") ?? "";
+                return (string)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Selvivia\\VelvaRix", "Servidor", "");
             }
 
             set

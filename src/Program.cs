@@ -16,7 +16,6 @@ namespace VelvaRix
             Form1 form = new Form1();
             form.StartTimer();
             Application.Run();
-            GC.KeepAlive(form);
         }
     }
 }

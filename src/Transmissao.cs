@@ -92,10 +92,7 @@ namespace VelvaRix
             HttpWebRequest requisicao = (HttpWebRequest)WebRequest.Create(endereco());
             requisicao.Method = "POST";
             requisicao.ContentType = "application/soap+xml; charset=utf-8";
-            if (certificado != null)
-            {
-                requisicao.ClientCertificates.Add(certificado);
-            }
+            requisicao.ClientCertificates.Add(certificado);
             requisicao.ContentLength = corpo.Length;
             using (Stream s = requisicao.GetRequestStream())
             {

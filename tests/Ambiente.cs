@@ -39,14 +39,23 @@ namespace VelvaRix.Tests
             // Never the user's own registry and certificate store: the test command gives a fresh HOME.
             Assert.False(Directory.Exists(Path.Combine(home, ".mono")), "HOME must be a fresh folder (see README)");
 
-            Executar("openssl", "req -x509 -newkey rsa:2048 -keyout k.pem -out c.pem -days 30 -nodes -subj \"/CN=EMPRESA TESTE:12345678000195\"", home);
-            Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in c.pem -inkey k.pem -out c.pfx -passout pass:teste", home);
-            Executar("certmgr", "-add -c -p teste My c.pfx", home);
-            Executar("ln", "-s My .config/.mono/certs/MY", home);
+            X509Certificate2 certificado = null;
+            for (int tentativa = 0; certificado == null || !certificado.HasPrivateKey; tentativa++)
+            {
+                // Mono does not load some keys from its store (a key number with a leading zero byte):
+                // such a test key is made anew.
+                Assert.True(tentativa < 10, "no test key that Mono loads");
+                if (Directory.Exists(Path.Combine(home, ".config/.mono"))) Directory.Delete(Path.Combine(home, ".config/.mono"), true);
+                Executar("openssl", "req -x509 -newkey rsa:2048 -keyout k.pem -out c.pem -days 30 -nodes -subj \"/CN=EMPRESA TESTE:12345678000195\"", home);
+                Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in c.pem -inkey k.pem -out c.pfx -passout pass:teste", home);
+                Executar("certmgr", "-add -c -p teste My c.pfx", home);
+                Executar("ln", "-s My .config/.mono/certs/MY", home);
 
-            X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
-            store.Open(OpenFlags.OpenExistingOnly);
-            Config.certificado = store.Certificates[0];
+                X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+                store.Open(OpenFlags.OpenExistingOnly);
+                certificado = store.Certificates[0];
+            }
+            Config.certificado = certificado;
             Config.drive = Path.Combine(home, "drive") + "/";
 
             TcpListener livre = new TcpListener(IPAddress.Loopback, 0);

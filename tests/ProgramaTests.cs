@@ -24,6 +24,7 @@ namespace VelvaRix.Tests
             {
                 Assert.True(Directory.Exists(Config.path(pasta)), pasta);
             }
+            Assert.Equal(53, Directory.GetDirectories(Config.path(""), "*", SearchOption.AllDirectories).Length);
 
             Ambiente.Gravar("MDFe\\VALIDAR\\MDFE50.xml", Documentos.MDFe(Documentos.Chave("58", 50)));
             using (Form1 form = new Form1())
