@@ -17,18 +17,18 @@ namespace VelvaRix
             string cnpjAnexo = "";
             if (pCertificado != null)
             {
-                cnpjAnexo = pCertificado.Subject.ToString();
+                cnpjAnexo = pCertificado.Thumbprint;
             }
             X509Certificate2 x509 = new X509Certificate2();
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
-            // Localiza o certificado a partir do subject informado
-            X509Certificate2Collection objCertificadoArquivo = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, cnpjAnexo, false);
+            // Localiza o certificado a partir da impressão digital (thumbprint) do certificado informado
+            X509Certificate2Collection objCertificadoArquivo = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindByThumbprint, cnpjAnexo, false);
             if (objCertificadoArquivo.Count == 0)
             {
                 throw new Exception("Certificado inválido");
             }
-            // When several store certificates share the subject, only the first is used.
+            // The thumbprint names one certificate, so an older one with the same subject is not used.
             x509 = objCertificadoArquivo[0];
             //Recupera a forma de criptografia usada no certificado
             string keyAlgorithm = x509.GetKeyAlgorithm().ToString();

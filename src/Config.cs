@@ -143,9 +143,9 @@ namespace VelvaRix
         // Funções de acesso
         public static string path(string relativo)
         {
-            // The drive is concatenated with no separator, so it must end in a backslash. For
-            // example, "D:\" with "NFe" gives "D:\ZalvaNex\NFe".
-            return drive + @"ZalvaNex\" + relativo;
+            // A separator is put after the drive when it has none. For example, "D:\" and
+            // "D:\Fiscal" with "NFe" give "D:\ZalvaNex\NFe" and "D:\Fiscal\ZalvaNex\NFe".
+            return Path.Combine(drive, @"ZalvaNex\" + relativo);
         }
 
         /// <summary>

@@ -49,10 +49,11 @@ namespace VelvaRix
                 
                 Validacao oVal = new Validacao();
                 // Validation runs on the signed document. On failure a 997 result is written and
-                // the input file is left in place.
+                // the input file is deleted, so it is not signed and sent again on every pass.
                 if (!oVal.validaXML(xDoc, "MDFe"))
                 {
                     Main.CriarArquivoRetorno("997", "", "", "", "", "", "Erro de validação do arquivo XML", "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                    File.Delete(nArqOrigem);
                     MessageBox.Show(oVal.getMessage());
                     return;
                 }
@@ -76,9 +77,9 @@ namespace VelvaRix
                 xmldocresposta.PreserveWhitespace = true;
                 xmldocresposta.Save(Config.path("MDFe\\ENVIADOS\\RESP-MDF" + filenameAux + ".xml"));
 
-                // Status 226 ends processing here with a 998 result. No receipt query is queued
-                // and the input file is not deleted.
-                if (xmldocresposta.GetElementsByTagName("cStat")[0].InnerText == "226")
+                // Any status but 103 (lote recebido) rejects the lot and ends processing here with a
+                // 998 result. No receipt query is queued and the input file is deleted.
+                if (xmldocresposta.GetElementsByTagName("cStat")[0].InnerText != "103")
                 {
                     string cStat = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
                     string xMotivo = xmldocresposta.GetElementsByTagName("xMotivo")[0].InnerText;
@@ -86,6 +87,7 @@ namespace VelvaRix
                         cStat,
                         xMotivo,
                         "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
+                    File.Delete(nArqOrigem);
                     return;
                 }
 
@@ -164,20 +166,21 @@ namespace VelvaRix
                 xmldocresposta.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retEnviMDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retEnviMDFe>");
                 xmldocresposta.PreserveWhitespace = true;
 
-                File.Delete(Config.path("MDFe\\ENVIADOS\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
-                // The query file is moved out of TEMP into ENVIADOS, so the next poll does not
-                // find it again.
-                File.Move(nArqOrigem, Config.path("MDFe\\ENVIADOS\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
-
                 string cStat = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
                 // Lote em processamento, não está pronto para consulta
                 if (cStat == "105")
                 {
-                    // 105 means the batch is still being processed. The six-second pause holds the
-                    // polling thread before it returns.
+                    // 105 means the batch is still being processed. The query stays in TEMP and is
+                    // sent again on a later pass. The six-second pause holds the polling thread
+                    // before it returns.
                     Thread.Sleep(6000);
                     return;
                 }
+
+                File.Delete(Config.path("MDFe\\ENVIADOS\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
+                // The query file is moved out of TEMP into ENVIADOS, so the next poll does not
+                // find it again.
+                File.Move(nArqOrigem, Config.path("MDFe\\ENVIADOS\\RETRECEPCAO-MDF" + filenameAux + ".xml"));
 
                 // The first cStat is the batch status. Anything other than 104 (batch processed)
                 // is reported as a 998 with the batch reason.
@@ -487,7 +490,7 @@ namespace VelvaRix
                     XmlNode resultadoXML = transmissao.executar();
 
                     XmlDocument xmldocresposta = new XmlDocument();
-                    xmldocresposta.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retConsSitMDFe xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retConsSitMDFe>");
+                    xmldocresposta.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retConsSitMDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retConsSitMDFe>");
                     xmldocresposta.PreserveWhitespace = true;
                     xmldocresposta.Save(Config.path("MDFe\\ENVIADOS\\CONSULTA" + filenameAux + ".xml"));
 
@@ -523,11 +526,11 @@ namespace VelvaRix
                     {
                         XmlNamespaceManager ns = new XmlNamespaceManager(xmldocresposta.NameTable);
                         ns.AddNamespace("mdfe", "http://www.portalfiscal.inf.br/mdfe");
-                        // The protocol fields are looked up under retCancNFe and may be missing,
+                        // The protocol fields are looked up under protMDFe and may be missing,
                         // so each one falls back to an empty string.
-                        XmlNode xnProt = xmldocresposta.SelectSingleNode("//mdfe:retCancNFe//mdfe:nProt", ns);
-                        XmlNode xndhRecbto = xmldocresposta.SelectSingleNode("//mdfe:retCancNFe//mdfe:dhRecbto", ns);
-                        XmlNode xnchMDFe = xmldocresposta.SelectSingleNode("//mdfe:retCancNFe//mdfe:chNFe", ns);
+                        XmlNode xnProt = xmldocresposta.SelectSingleNode("//mdfe:protMDFe//mdfe:nProt", ns);
+                        XmlNode xndhRecbto = xmldocresposta.SelectSingleNode("//mdfe:protMDFe//mdfe:dhRecbto", ns);
+                        XmlNode xnchMDFe = xmldocresposta.SelectSingleNode("//mdfe:protMDFe//mdfe:chMDFe", ns);
 
                         string dhRecbto = xndhRecbto != null ? xndhRecbto.InnerText : "";
                         // Date parts are filled only when dhRecbto has at least the ten date
@@ -558,11 +561,14 @@ namespace VelvaRix
             }
             catch (Exception ex)
             {
-                // On an exception the query is moved into CONSULTA\RETORNO as "NF" plus the
-                // number, replacing any earlier file of that name.
+                // On an exception the query, unless it was already moved into ENVIADOS, is moved
+                // into CONSULTA\RETORNO as "NF" plus the number, replacing any earlier file of that name.
                 string txtFilename = Config.path("MDFe\\CONSULTA\\RETORNO\\NF" + filenameAux + ".xml");
-                File.Delete(txtFilename);
-                File.Move(nArqOrigem, txtFilename);
+                if (File.Exists(nArqOrigem))
+                {
+                    File.Delete(txtFilename);
+                    File.Move(nArqOrigem, txtFilename);
+                }
                 Main.CriarArquivoRetorno("993", "", "", "", "", "", ex.Message, "", "", "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
             }
         }

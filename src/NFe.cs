@@ -368,9 +368,13 @@ namespace VelvaRix
             }
             catch (Exception ex)
             {
+                // The query is moved into CONSULTA\RETORNO unless it was already moved into ENVIADOS.
                 string txtFilename = Config.path(pasta + "\\CONSULTA\\RETORNO\\NF" + filenameAux + ".xml");
-                File.Delete(txtFilename);
-                File.Move(nArqOrigem, txtFilename);
+                if (File.Exists(nArqOrigem))
+                {
+                    File.Delete(txtFilename);
+                    File.Move(nArqOrigem, txtFilename);
+                }
                 Main.CriarArquivoRetorno("993", "", "", "", "", "", ex.Message, "", "", retorno);
             }
         }

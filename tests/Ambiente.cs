@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -6,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Windows.Forms;
 using VelvaRix;
 using Xunit;
 
@@ -24,7 +26,7 @@ namespace VelvaRix.Tests
     public class Ambiente : IDisposable
     {
         public readonly string Servidor;
-        private readonly Sefaz.Servidor sefaz;
+        public readonly Sefaz.Servidor sefaz;
 
         public const string XsdConsSitMDFe =
             "<xs:schema xmlns:xs=\"http://www.w3.org/2001/XMLSchema\" targetNamespace=\"http://www.portalfiscal.inf.br/mdfe\" elementFormDefault=\"qualified\">" +
@@ -74,7 +76,7 @@ namespace VelvaRix.Tests
             sefaz.Parar();
         }
 
-        private static void Executar(string programa, string argumentos, string pasta)
+        public static void Executar(string programa, string argumentos, string pasta)
         {
             ProcessStartInfo info = new ProcessStartInfo(programa, argumentos);
             info.WorkingDirectory = pasta;
@@ -86,6 +88,30 @@ namespace VelvaRix.Tests
             p.StandardError.ReadToEnd();
             p.WaitForExit();
             Assert.True(p.ExitCode == 0, programa + " " + argumentos);
+        }
+
+        /// <summary>Runs acao and gives resposta to each window that it opens (a MessageBox); tells whether one opened.</summary>
+        public static bool Responder(Action acao, DialogResult resposta)
+        {
+            ArrayList abertos = new ArrayList(Application.OpenForms);
+            bool respondeu = false;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            timer.Interval = 300;
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in new ArrayList(Application.OpenForms))
+                {
+                    if (!abertos.Contains(f))
+                    {
+                        respondeu = true;
+                        f.DialogResult = resposta;
+                    }
+                }
+            };
+            timer.Start();
+            acao();
+            timer.Stop();
+            return respondeu;
         }
 
         /// <summary>Writes an input file where the ERP drops it.</summary>

@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
 using System.Xml;
 using Xunit;
 
@@ -44,6 +47,49 @@ namespace VelvaRix.Tests
             Assert.Equal("mdfeProc", proc.DocumentElement.Name);
             Assert.Equal("MDFe", proc.DocumentElement.FirstChild.Name);
             Assert.Equal(rt["PROTOCOLO"], proc.GetElementsByTagName("nProt")[0].InnerText);
+        }
+
+        // Job 5: a lot still in processing (105) keeps its query in TEMP, and a later pass gives the RT.
+        [Fact]
+        public void Lote_em_processamento_e_consultado_de_novo()
+        {
+            Ambiente.Gravar("MDFe\\TRANSMITIR\\MDFE11.xml", Documentos.MDFe(Documentos.Chave("58", 11)));
+            ambiente.sefaz.tempoProcessamento = 3;
+            MDFe.VerificaRecepcaoMDFE();
+            ambiente.sefaz.tempoProcessamento = 0;
+            MDFe.VerificaRetorno();
+            Assert.True(File.Exists(Config.path("MDFe\\TEMP\\solicitacao-MDF11.xml")));
+            Assert.False(File.Exists(Config.path("MDFe\\TRANSMITIR\\RETORNO\\RT11.TXT")));
+
+            MDFe.VerificaRetorno();
+            Assert.Equal("000", Ambiente.RT("MDFe\\TRANSMITIR\\RETORNO\\RT11.TXT")["ERRO"]);
+        }
+
+        // Signing takes the configured certificate, not another one of the same subject that the store lists first.
+        [Fact]
+        public void Assina_com_o_certificado_configurado_entre_dois_de_mesmo_nome()
+        {
+            string home = Environment.GetEnvironmentVariable("HOME");
+            Ambiente.Executar("openssl", "req -x509 -key k.pem -out c2.pem -days 30 -subj \"/CN=EMPRESA TESTE:12345678000195\"", home);
+            Ambiente.Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in c2.pem -inkey k.pem -out c2.pfx -passout pass:teste", home);
+            Ambiente.Executar("certmgr", "-add -c -p teste My c2.pfx", home);
+            X509Certificate2 certificado = Config.certificado;
+            X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+            store.Open(OpenFlags.OpenExistingOnly);
+            X509Certificate2 segundo = store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, certificado.Subject, false)[1];
+            Config.certificado = segundo;
+            try
+            {
+                Emitir(12);
+            }
+            finally
+            {
+                Config.certificado = certificado;
+            }
+            XmlDocument enviado = new XmlDocument();
+            enviado.Load(Config.path("MDFe\\ENVIADOS\\MDFE12.xml"));
+            Assert.Equal(segundo.Thumbprint, new X509Certificate2(Convert.FromBase64String(enviado.GetElementsByTagName("X509Certificate")[0].InnerText)).Thumbprint);
+            Assert.Equal("000", Ambiente.RT("MDFe\\TRANSMITIR\\RETORNO\\RT12.TXT")["ERRO"]);
         }
 
         // Job 7.
@@ -106,7 +152,27 @@ namespace VelvaRix.Tests
             rt = Ambiente.RT("MDFe\\TRANSMITIR\\RETORNO\\RT6.TXT");
             Assert.Equal("998", rt["ERRO"]);
             Assert.Equal("226", rt["RETERRO"]);
-            File.Delete(Config.path("MDFe\\TRANSMITIR\\MDFE6.xml"));
+            Assert.False(File.Exists(Config.path("MDFe\\TRANSMITIR\\MDFE6.xml")));
+
+            // Any other rejection of the lot too, e.g. a layout that SEFAZ no longer serves (239).
+            Ambiente.Gravar("MDFe\\TRANSMITIR\\MDFE9.xml", Documentos.MDFe(Documentos.Chave("58", 9)).Replace("3.00", "1.00"));
+            MDFe.VerificaRecepcaoMDFE();
+            Assert.Equal("239", Ambiente.RT("MDFe\\TRANSMITIR\\RETORNO\\RT9.TXT")["RETERRO"]);
+
+            // A manifest that breaks the schema gives 997 and a message box, and is not sent again.
+            string xsd = Config.path("MDFe\\SCHEMA\\MDFe_teste.xsd");
+            File.WriteAllText(xsd, Ambiente.XsdConsSitMDFe.Replace("consSitMDFe", "MDFe"));
+            Ambiente.Gravar("MDFe\\TRANSMITIR\\MDFE8.xml", Documentos.MDFe(Documentos.Chave("58", 8)));
+            try
+            {
+                Ambiente.Responder(MDFe.VerificaRecepcaoMDFE, DialogResult.OK);
+            }
+            finally
+            {
+                File.Delete(xsd);
+            }
+            Assert.Equal("997", Ambiente.RT("MDFe\\TRANSMITIR\\RETORNO\\RT8.TXT")["ERRO"]);
+            Assert.False(File.Exists(Config.path("MDFe\\TRANSMITIR\\MDFE8.xml")));
 
             Config.servidor = "http://127.0.0.1:1";
             try

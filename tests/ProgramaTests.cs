@@ -76,24 +76,7 @@ namespace VelvaRix.Tests
         {
             using (Form1 form = new Form1())
             {
-                System.Windows.Forms.Timer resposta = new System.Windows.Forms.Timer();
-                resposta.Interval = 300;
-                bool perguntou = false;
-                resposta.Tick += (s, e) =>
-                {
-                    foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
-                    {
-                        if (f != form)
-                        {
-                            perguntou = true;
-                            f.DialogResult = DialogResult.Yes;
-                        }
-                    }
-                };
-                resposta.Start();
-                Campo<ToolStripMenuItem>(form, "sairToolStripMenuItem").PerformClick();
-                resposta.Stop();
-                Assert.True(perguntou);
+                Assert.True(Ambiente.Responder(Campo<ToolStripMenuItem>(form, "sairToolStripMenuItem").PerformClick, DialogResult.Yes));
                 Assert.False(Campo<NotifyIcon>(form, "notifyIcon1").Visible);
             }
         }

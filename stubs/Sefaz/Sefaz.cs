@@ -3,7 +3,8 @@
 // checks each signature, gives receipt and protocol numbers, keeps the lots and the documents it authorized
 // (key taken from the Id), and answers receipt queries, status queries, events and inutilização in the
 // answer layouts that VelvaRix reads.
-// Start: mono Sefaz.exe [http://127.0.0.1:8090/], then set VelvaRix's Servidor to http://127.0.0.1:8090
+// Start: mono Sefaz.exe [http://127.0.0.1:8090/ [seconds that each lot stays in processing]], then set
+// VelvaRix's Servidor to http://127.0.0.1:8090
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +23,9 @@ namespace Sefaz
         private readonly HttpListener listener = new HttpListener();
         // nRec -> the protocols of the lot's documents
         private readonly Dictionary<string, string> lotes = new Dictionary<string, string>();
+        // nRec -> when the lot is processed; a receipt query before that is answered 105
+        private readonly Dictionary<string, DateTime> processados = new Dictionary<string, DateTime>();
+        public int tempoProcessamento;
         // chave -> status (100 authorized, 101 cancelled, 132 closed) and authorization protocol
         private readonly Dictionary<string, string> situacoes = new Dictionary<string, string>();
         private readonly Dictionary<string, string> protocolos = new Dictionary<string, string>();
@@ -46,7 +50,7 @@ namespace Sefaz
         public static void Main(string[] args)
         {
             string prefixo = args.Length > 0 ? args[0] : "http://127.0.0.1:8090/";
-            Iniciar(prefixo);
+            Iniciar(prefixo).tempoProcessamento = args.Length > 1 ? int.Parse(args[1]) : 0;
             Console.WriteLine("SEFAZ (stand-in) em " + prefixo);
             Thread.Sleep(Timeout.Infinite);
         }
@@ -105,8 +109,9 @@ namespace Sefaz
                 case "consReciMDFe":
                     string nRec = Texto(doc, "nRec", "");
                     ret = Raiz(doc, "retConsReci" + tipo, Comum(doc) + E("nRec", nRec) +
-                        (lotes.ContainsKey(nRec) ? E("cStat", "104") + E("xMotivo", "Lote processado") + E("cUF", cUF) + lotes[nRec]
-                                                 : E("cStat", "106") + E("xMotivo", "Lote não localizado") + E("cUF", cUF)));
+                        (!lotes.ContainsKey(nRec) ? E("cStat", "106") + E("xMotivo", "Lote não localizado") + E("cUF", cUF)
+                         : DateTime.Now < processados[nRec] ? E("cStat", "105") + E("xMotivo", "Lote em processamento") + E("cUF", cUF)
+                         : E("cStat", "104") + E("xMotivo", "Lote processado") + E("cUF", cUF) + lotes[nRec]));
                     break;
                 case "consSitNFe":
                 case "consSitMDFe":
@@ -130,10 +135,15 @@ namespace Sefaz
 
         /// <summary>
         /// Keeps the lot under a new receipt number and authorizes each document whose signature holds.
-        /// An MDF-e whose cUF is not the header's state rejects the whole lot (226).
+        /// An MDF-e whose cUF is not the header's state (226), or a layout version that is not served (239),
+        /// rejects the whole lot.
         /// </summary>
         private string Recepcao(XmlElement doc, string tipo, string cUFCabecalho)
         {
+            if (doc.GetAttribute("versao") != (tipo == "MDFe" ? "3.00" : "4.00"))
+            {
+                return Raiz(doc, "retEnvi" + tipo, Comum(doc) + E("cStat", "239") + E("xMotivo", "Rejeição: Cabeçalho - Versão do arquivo XML não suportada") + E("cUF", Texto(doc, "cUF", "35")));
+            }
             XmlNodeList documentos = doc.GetElementsByTagName(tipo, doc.NamespaceURI);
             foreach (XmlElement d in documentos)
             {
@@ -161,6 +171,7 @@ namespace Sefaz
             }
             string nRec = Numero();
             lotes[nRec] = prots;
+            processados[nRec] = DateTime.Now.AddSeconds(tempoProcessamento);
             return Raiz(doc, "retEnvi" + tipo, Comum(doc) + E("cStat", "103") + E("xMotivo", "Lote recebido com sucesso") + E("cUF", Texto(doc, "cUF", "35")) +
                 "<infRec>" + E("nRec", nRec) + E("dhRecbto", Agora()) + E("tMed", "1") + "</infRec>");
         }
