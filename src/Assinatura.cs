@@ -19,19 +19,16 @@ namespace VelvaRix
             {
                 cnpjAnexo = pCertificado.Thumbprint;
             }
-            X509Certificate2 x509 = new X509Certificate2();
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
             // Localiza o certificado a partir da impressão digital (thumbprint) do certificado informado
-            X509Certificate2Collection objCertificadoArquivo = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindByThumbprint, cnpjAnexo, false);
+            X509Certificate2Collection objCertificadoArquivo = store.Certificates.Find(X509FindType.FindByThumbprint, cnpjAnexo, false);
             if (objCertificadoArquivo.Count == 0)
             {
                 throw new Exception("Certificado inválido");
             }
             // The thumbprint names one certificate, so an older one with the same subject is not used.
-            x509 = objCertificadoArquivo[0];
-            //Recupera a forma de criptografia usada no certificado
-            string keyAlgorithm = x509.GetKeyAlgorithm().ToString();
+            X509Certificate2 x509 = objCertificadoArquivo[0];
             doc.PreserveWhitespace = false;
 
             // The tag must occur exactly once. Zero or several matches throw before any signing,

@@ -40,7 +40,7 @@ namespace VelvaRix
                 store.Open(OpenFlags.OpenExistingOnly);
                 // A certificate removed from the store makes this property return null, which
                 // keeps Configuracao prompting.
-                X509Certificate2Collection coll = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindBySerialNumber, serie, false);
+                X509Certificate2Collection coll = store.Certificates.Find(X509FindType.FindBySerialNumber, serie, false);
                 if (coll.Count > 0)
                 {
                     return coll[0];

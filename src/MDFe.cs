@@ -186,10 +186,9 @@ namespace VelvaRix
                 // is reported as a 998 with the batch reason.
                 if (cStat != "104")
                 {
-                    string cStat2 = cStat;
                     string xMotivo = xmldocresposta.GetElementsByTagName("xMotivo")[0].InnerText;
                     Main.CriarArquivoRetorno("998", "", "", "", "",
-                        cStat2,
+                        cStat,
                         xMotivo,
                         "", "", "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     return;
@@ -398,7 +397,7 @@ namespace VelvaRix
 
                     Main.CriarArquivoRetorno("000", "", nProt, DtReceb, nHora,
                                                 "",
-                                                "" + xMotivo,
+                                                xMotivo,
                                                 "", "", "MDFe\\CANCELAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
 
                     XmlDocument xProc = new XmlDocument();
@@ -430,10 +429,9 @@ namespace VelvaRix
                 }
                 else
                 {
-                    string cStat2 = resultado.GetElementsByTagName("cStat")[0].InnerText;
                     string xMotivo = resultado.GetElementsByTagName("xMotivo")[0].InnerText;
                     Main.CriarArquivoRetorno("998", "", "", "", "",
-                        cStat2,
+                        cStat,
                         xMotivo,
                         "", "", "MDFe\\CANCELAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }
@@ -519,7 +517,7 @@ namespace VelvaRix
                         string xMotivo = xmldocresposta.GetElementsByTagName("xMotivo")[0].InnerText;
                         Main.CriarArquivoRetorno("000", cMDFe, nProt, DtReceb, nHora,
                             cStat,
-                            "" + xMotivo,
+                            xMotivo,
                             "", "", "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     }
                     else
@@ -543,10 +541,9 @@ namespace VelvaRix
                         string nProt = xnProt != null ? xnProt.InnerText : "";
                         string cMDFe = xnchMDFe != null ? xnchMDFe.InnerText : "";
 
-                        string cStat2 = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
                         string xMotivo = xmldocresposta.GetElementsByTagName("xMotivo")[0].InnerText;
                         Main.CriarArquivoRetorno("998", cMDFe, nProt, DtReceb, nHora,
-                            cStat2,
+                            cStat,
                             xMotivo,
                             "", "", "MDFe\\CONSULTA\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                     }
@@ -637,7 +634,7 @@ namespace VelvaRix
 
                     Main.CriarArquivoRetorno("000", "", nProt, DtReceb, nHora,
                                                 "",
-                                                "" + xMotivo,
+                                                xMotivo,
                                                 "", "", "MDFe\\ENCERRAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
 
                     XmlDocument xProc = new XmlDocument();
@@ -669,10 +666,9 @@ namespace VelvaRix
                 }
                 else
                 {
-                    string cStat2 = resultado.GetElementsByTagName("cStat")[0].InnerText;
                     string xMotivo = resultado.GetElementsByTagName("xMotivo")[0].InnerText;
                     Main.CriarArquivoRetorno("998", "", "", "", "",
-                        cStat2,
+                        cStat,
                         xMotivo,
                         "", "", "MDFe\\ENCERRAR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
                 }

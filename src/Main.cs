@@ -64,9 +64,6 @@ namespace VelvaRix
         public static void CriarArquivoRetorno(string erro, string chave, string protocolo, string data, string hora, string reterro, string retmessage,
                                         string cMsg, string xMsg, string path, string hashValue = "" ,string qrCode = "")
         {
-            int v0 = int.Parse(Application.ProductVersion.Split('.')[0]);
-            int v1 = int.Parse(Application.ProductVersion.Split('.')[1]);
-
             // Each field is left-aligned and right-padded to a fixed width, and lines end in CRLF.
             // For example, erro "1" becomes "1" plus two spaces. Longer values are not truncated,
             // and VERSAO is not padded.
