@@ -7,22 +7,22 @@ using System.Xml;
 namespace VelvaRix
 {
     /// <summary>
-    /// Signs the single element whose tag name is pUri with an enveloped XML-DSig signature, and
+    /// Signs the single element whose tag name is pTag with an enveloped XML-DSig signature, and
     /// appends the Signature element to that element's parent.
     /// </summary>
     class Assinatura
     {
-        public static void Anexar(XmlDocument doc, string pUri, X509Certificate2 pCertificado)
+        public static void Anexar(XmlDocument doc, string pTag, X509Certificate2 pCertificado)
         {
-            string cnpjAnexo = "";
+            string impressaoDigital = "";
             if (pCertificado != null)
             {
-                cnpjAnexo = pCertificado.Thumbprint;
+                impressaoDigital = pCertificado.Thumbprint;
             }
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
             // Localiza o certificado a partir da impressão digital (thumbprint) do certificado informado
-            X509Certificate2Collection objCertificadoArquivo = store.Certificates.Find(X509FindType.FindByThumbprint, cnpjAnexo, false);
+            X509Certificate2Collection objCertificadoArquivo = store.Certificates.Find(X509FindType.FindByThumbprint, impressaoDigital, false);
             if (objCertificadoArquivo.Count == 0)
             {
                 throw new Exception("Certificado inválido");
@@ -33,14 +33,14 @@ namespace VelvaRix
 
             // The tag must occur exactly once. Zero or several matches throw before any signing,
             // so the document is not changed.
-            int qtd = doc.GetElementsByTagName(pUri).Count;
+            int qtd = doc.GetElementsByTagName(pTag).Count;
             if (qtd == 0)
             {
-                throw new Exception("A tag de assinatura " + pUri.Trim() + " não existe");
+                throw new Exception("A tag de assinatura " + pTag.Trim() + " não existe");
             }
             else if (qtd > 1)
             {
-                throw new Exception("A tag de assinatura " + pUri.Trim() + " não é unica");
+                throw new Exception("A tag de assinatura " + pTag.Trim() + " não é unica");
             }
             SignedXml signedXml = new SignedXml(doc);
             signedXml.SigningKey = pCertificado.PrivateKey;
@@ -53,7 +53,7 @@ namespace VelvaRix
             Reference reference = new Reference();
             // The element must carry an Id attribute. For example, Id "NFe123" gives the reference
             // "#NFe123".
-            reference.Uri = "#" + doc.GetElementsByTagName(pUri)[0].Attributes["Id"].Value;
+            reference.Uri = "#" + doc.GetElementsByTagName(pTag)[0].Attributes["Id"].Value;
             reference.DigestMethod = SignedXml.XmlDsigSHA1Url;
 
             // Transforms run in the order added: enveloped-signature first, then inclusive
@@ -74,7 +74,7 @@ namespace VelvaRix
             // Acrescenta a assinatura digital ao documento XML
             XmlElement xmldsigSignature = signedXml.GetXml();
             // The signature becomes a sibling after the signed element, not a child of it.
-            doc.GetElementsByTagName(pUri)[0].ParentNode.AppendChild(doc.ImportNode(xmldsigSignature, true));
+            doc.GetElementsByTagName(pTag)[0].ParentNode.AppendChild(doc.ImportNode(xmldsigSignature, true));
         }
     } // class Assinatura
 }

@@ -224,12 +224,12 @@ namespace VelvaRix
                     // For 100 the status and reason fields are left blank and the return code is
                     // 000. Every other accepted code goes out as 998 with its status and the
                     // protocol's reason, the second xMotivo.
-                    string cStat5 = cStatLote == "100" ? "" : cStatLote;
-                    string xMotivo1 = cStatLote == "100" ? "" : xmldocresposta.GetElementsByTagName("xMotivo")[1].InnerText;
+                    string cStatRetorno = cStatLote == "100" ? "" : cStatLote;
+                    string xMotivoRetorno = cStatLote == "100" ? "" : xmldocresposta.GetElementsByTagName("xMotivo")[1].InnerText;
 
                     Main.CriarArquivoRetorno(cStatLote == "100" ? "000" : "998", cMDFe, nProt, DtReceb, nHora,
-                        cStat5,
-                        xMotivo1,
+                        cStatRetorno,
+                        xMotivoRetorno,
                         cMsg, xMsg, "MDFe\\TRANSMITIR\\RETORNO\\RT" + filenameAux + ".TXT", "", "");
 
                     XmlDocument xmldocnpp = new XmlDocument();
@@ -252,11 +252,11 @@ namespace VelvaRix
                     xmldocnpp.PreserveWhitespace = true;
 
                     // Grava o arquivo com codificação UTF-8 e sem caracterer BOM no início
-                    XmlWriterSettings settings2 = new XmlWriterSettings();
-                    settings2.Indent = false;
+                    XmlWriterSettings settings = new XmlWriterSettings();
+                    settings.Indent = false;
                     // UTF8Encoding com parametro false
-                    settings2.Encoding = new UTF8Encoding(false);
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\ENVIADOS\\NP" + filenameAux + ".xml"), settings2);
+                    settings.Encoding = new UTF8Encoding(false);
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\ENVIADOS\\NP" + filenameAux + ".xml"), settings);
                     xmldocnpp.Save(writer);
                     writer.Close();
                 }
@@ -419,11 +419,11 @@ namespace VelvaRix
                     xProc.PreserveWhitespace = true;
 
                     // Grava o arquivo com codificação UTF-8 e sem caracterer BOM no início
-                    XmlWriterSettings settings2 = new XmlWriterSettings();
-                    settings2.Indent = false;
+                    XmlWriterSettings settings = new XmlWriterSettings();
+                    settings.Indent = false;
                     // UTF8Encoding com parametro false
-                    settings2.Encoding = new UTF8Encoding(false);
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\CANCELAR\\XML\\CP" + filenameAux + "-" + nSeqEvento + ".xml"), settings2);
+                    settings.Encoding = new UTF8Encoding(false);
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\CANCELAR\\XML\\CP" + filenameAux + "-" + nSeqEvento + ".xml"), settings);
                     xProc.Save(writer);
                     writer.Close();
                 }
@@ -654,13 +654,13 @@ namespace VelvaRix
                     xProc.PreserveWhitespace = true;
 
                     // Grava o arquivo com codificação UTF-8 e sem caracterer BOM no início
-                    XmlWriterSettings settings2 = new XmlWriterSettings();
-                    settings2.Indent = false;
+                    XmlWriterSettings settings = new XmlWriterSettings();
+                    settings.Indent = false;
                     // UTF8Encoding com parametro false
-                    settings2.Encoding = new UTF8Encoding(false);
+                    settings.Encoding = new UTF8Encoding(false);
                     // The proc file takes the "EP" prefix plus number and sequence, next to the
                     // "EN" request and "RET-EN" response archives.
-                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\ENCERRAR\\RETORNO\\EP" + filenameAux + "-" + nSeqEvento + ".xml"), settings2);
+                    System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(Config.path("MDFe\\ENCERRAR\\RETORNO\\EP" + filenameAux + "-" + nSeqEvento + ".xml"), settings);
                     xProc.Save(writer);
                     writer.Close();
                 }
