@@ -371,8 +371,8 @@ namespace VelvaRix
                 XmlNode resultadoXML = transmissao.executar();
 
                 XmlDocument resultado = new XmlDocument();
-                // The response is wrapped in retEventoMDFe. Line 348 imports that root element
-                // into the proc file.
+                // The response is wrapped in retEventoMDFe. The proc file below imports that root
+                // element.
                 resultado.LoadXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><retEventoMDFe xmlns=\"http://www.portalfiscal.inf.br/mdfe\" versao=\"" + versao + "\">" + resultadoXML.InnerXml + "</retEventoMDFe>");
 
                 string cStat = resultado.GetElementsByTagName("cStat")[0].InnerText;

@@ -27,7 +27,6 @@ namespace VelvaRix.Tests
             return chave;
         }
 
-        // Jobs 4 and 5.
         [Fact]
         public void Emissao_envia_o_lote_e_o_resultado_grava_RT_e_mdfeProc()
         {
@@ -49,7 +48,7 @@ namespace VelvaRix.Tests
             Assert.Equal(rt["PROTOCOLO"], proc.GetElementsByTagName("nProt")[0].InnerText);
         }
 
-        // Job 5: a lot still in processing (105) keeps its query in TEMP, and a later pass gives the RT.
+        // A lot still in processing (105) keeps its query in TEMP, and a later pass gives the RT.
         [Fact]
         public void Lote_em_processamento_e_consultado_de_novo()
         {
@@ -92,7 +91,6 @@ namespace VelvaRix.Tests
             Assert.Equal("000", Ambiente.RT("MDFe\\TRANSMITIR\\RETORNO\\RT12.TXT")["ERRO"]);
         }
 
-        // Job 7.
         [Fact]
         public void Cancelamento_grava_RT_e_arquivos_em_CANCELAR()
         {
@@ -108,7 +106,7 @@ namespace VelvaRix.Tests
             }
         }
 
-        // Job 8: the query also passes the schema of MDFe\SCHEMA.
+        // The query also passes the schema of MDFe\SCHEMA.
         [Fact]
         public void Consulta_grava_RT_com_a_chave()
         {
@@ -121,7 +119,6 @@ namespace VelvaRix.Tests
             Assert.Equal("100", rt["RETERRO"]);
         }
 
-        // Job 9.
         [Fact]
         public void Encerramento_grava_RT_e_arquivos_em_ENCERRAR()
         {

@@ -19,7 +19,6 @@ namespace VelvaRix.Tests
             return chave;
         }
 
-        // Jobs 10 and 11.
         [Fact]
         public void Emissao_envia_o_lote_e_o_retorno_grava_RT_e_nfeProc()
         {
@@ -42,7 +41,7 @@ namespace VelvaRix.Tests
             Assert.Equal("protNFe", proc.DocumentElement.LastChild.Name);
         }
 
-        // Job 12; the answer's own event status (135) makes the 000.
+        // The answer's own event status (135) makes the 000.
         [Fact]
         public void Cancelamento_grava_RT_e_procEventoNFe()
         {
@@ -72,7 +71,6 @@ namespace VelvaRix.Tests
             Assert.False(File.Exists(Config.path("NFe\\CANCELAMENTO\\CA18.xml")));
         }
 
-        // Job 13.
         [Fact]
         public void Inutilizacao_grava_RT_e_procInutNFe()
         {
@@ -87,7 +85,6 @@ namespace VelvaRix.Tests
             Assert.Equal("procInutNFe", proc.DocumentElement.Name);
         }
 
-        // Job 14.
         [Fact]
         public void Consulta_grava_RT_com_a_chave()
         {
@@ -100,7 +97,7 @@ namespace VelvaRix.Tests
             Assert.Equal("100", rt["RETERRO"]);
         }
 
-        // Job 15: a note sent whose result was lost is found again; a key never sent gives a 998.
+        // A note sent whose result was lost is found again; a key never sent gives a 998.
         [Fact]
         public void Busca_de_nota_enviada_grava_RT_e_nfeProc_e_de_chave_nunca_enviada_da_998()
         {
@@ -124,7 +121,6 @@ namespace VelvaRix.Tests
             Assert.False(File.Exists(Config.path("NFe\\ENVIADOS\\NP16.xml")));
         }
 
-        // Job 16.
         [Fact]
         public void Validacao_grava_RT_de_arquivo_valido()
         {
@@ -136,7 +132,6 @@ namespace VelvaRix.Tests
             Assert.False(File.Exists(Config.path("NFe\\VALIDAR\\NFE16.xml")));
         }
 
-        // Job 17.
         [Fact]
         public void Carta_de_correcao_grava_RT_e_arquivos_em_CARTA_CORRECAO()
         {
@@ -150,7 +145,7 @@ namespace VelvaRix.Tests
             }
         }
 
-        // Jobs 18 and 19: NFC-e runs NF-e's code in NFC; its RT carries the digest as HASH and the
+        // NFC-e runs NF-e's code in NFC; its RT carries the digest as HASH and the
         // note's own QR code.
         [Fact]
         public void NFCe_emissao_grava_RT_com_HASH_e_QRCODE()

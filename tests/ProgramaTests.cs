@@ -15,7 +15,7 @@ namespace VelvaRix.Tests
             return (T)form.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        // Jobs 1 and 6: Configuracao (run by the fixture with a drive and a certificate stored) made the
+        // Configuracao (run by the fixture with a drive and a certificate stored) made the
         // folder tree, and the tray form's timer signs and validates an MDF-e dropped into VALIDAR.
         [Fact]
         public void Inicio_cria_as_pastas_e_o_timer_valida_um_MDFe()
@@ -41,7 +41,7 @@ namespace VelvaRix.Tests
             Assert.False(File.Exists(Config.path("MDFe\\VALIDAR\\MDFE50.xml")));
         }
 
-        // Job 2: Ok stores drive, Estado and Ambiente; Cancela stores nothing.
+        // Ok stores drive, Estado and Ambiente; Cancela stores nothing.
         [Fact]
         public void Configurar_Ok_grava_e_Cancela_descarta()
         {
@@ -70,7 +70,7 @@ namespace VelvaRix.Tests
             }
         }
 
-        // Job 3: "Sair..." asks, and on Yes hides the tray icon.
+        // "Sair..." asks, and on Yes hides the tray icon.
         [Fact]
         public void Sair_pergunta_e_esconde_o_icone()
         {
