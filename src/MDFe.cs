@@ -79,9 +79,9 @@ namespace VelvaRix
 
                 // Any status but 103 (lote recebido) rejects the lot and ends processing here with a
                 // 998 result. No receipt query is queued and the input file is deleted.
-                if (xmldocresposta.GetElementsByTagName("cStat")[0].InnerText != "103")
+                string cStat = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
+                if (cStat != "103")
                 {
-                    string cStat = xmldocresposta.GetElementsByTagName("cStat")[0].InnerText;
                     string xMotivo = xmldocresposta.GetElementsByTagName("xMotivo")[0].InnerText;
                     Main.CriarArquivoRetorno("998", "", "", "", "",
                         cStat,
