@@ -49,8 +49,7 @@ namespace VelvaRix.Tests
                 Assert.True(tentativa < 10, "no test key that Mono loads");
                 if (Directory.Exists(Path.Combine(home, ".config/.mono"))) Directory.Delete(Path.Combine(home, ".config/.mono"), true);
                 Executar("openssl", "req -x509 -newkey rsa:2048 -keyout k.pem -out c.pem -days 30 -nodes -subj \"/CN=EMPRESA TESTE:12345678000195\"", home);
-                Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in c.pem -inkey k.pem -out c.pfx -passout pass:teste", home);
-                Executar("certmgr", "-add -c -p teste My c.pfx", home);
+                InstalarCertificado("c", home);
                 Executar("ln", "-s My .config/.mono/certs/MY", home);
 
                 X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
@@ -88,6 +87,13 @@ namespace VelvaRix.Tests
             p.StandardError.ReadToEnd();
             p.WaitForExit();
             Assert.True(p.ExitCode == 0, programa + " " + argumentos);
+        }
+
+        /// <summary>Puts the certificate nome.pem, with the key k.pem, into the user's store in a form that Mono reads.</summary>
+        public static void InstalarCertificado(string nome, string home)
+        {
+            Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in " + nome + ".pem -inkey k.pem -out " + nome + ".pfx -passout pass:teste", home);
+            Executar("certmgr", "-add -c -p teste My " + nome + ".pfx", home);
         }
 
         /// <summary>Runs acao and gives resposta to each window that it opens (a MessageBox); tells whether one opened.</summary>

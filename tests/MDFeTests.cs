@@ -70,8 +70,7 @@ namespace VelvaRix.Tests
         {
             string home = Environment.GetEnvironmentVariable("HOME");
             Ambiente.Executar("openssl", "req -x509 -key k.pem -out c2.pem -days 30 -subj \"/CN=EMPRESA TESTE:12345678000195\"", home);
-            Ambiente.Executar("openssl", "pkcs12 -export -macalg sha1 -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -in c2.pem -inkey k.pem -out c2.pfx -passout pass:teste", home);
-            Ambiente.Executar("certmgr", "-add -c -p teste My c2.pfx", home);
+            Ambiente.InstalarCertificado("c2", home);
             X509Certificate2 certificado = Config.certificado;
             X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
